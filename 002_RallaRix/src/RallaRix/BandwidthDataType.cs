@@ -1,0 +1,11 @@
+namespace RallaRix
+{
+    public enum BandwidthDataType
+    {
+        /// <summary>
+        /// Direction of the measured transfer.
+        /// </summary>
+        Download,
+        Upload,
+    }
+}
