@@ -260,10 +260,9 @@ namespace RallaRix
                                     {
                                         if (ggcUrl.Contains(".googlevideo.com/videoplayback"))
                                         {
-                                            // Parses the page url, not ggcUrl, so the connect time
-                                            // recorded is to the tested page's host, once per
-                                            // distinct host.
-                                            Uri uri = new Uri(url);
+                                            // The connect time is recorded to each video url's
+                                            // host, once per distinct host.
+                                            Uri uri = new Uri(ggcUrl);
                                             if (hostAdded.Add(uri.Host))
                                             {
                                                 result += "<CMD>" + Utils.GetTCPConnectionTime(uri.Host, uri.Port);
@@ -477,7 +476,7 @@ namespace RallaRix
                                     {
                                         if (ggcUrl.Contains(".googlevideo.com/videoplayback"))
                                         {
-                                            Uri uri = new Uri(url);
+                                            Uri uri = new Uri(ggcUrl);
                                             if (hostAdded.Add(uri.Host))
                                             {
                                                 result += "<CMD>" + Utils.GetTCPConnectionTime(uri.Host, uri.Port);

@@ -12,7 +12,6 @@ using System.Globalization;
 using System.Threading;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;
-using ManagedWifi;
 using System.Net.Security;
 
 namespace RallaRix
