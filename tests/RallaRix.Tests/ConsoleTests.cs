@@ -31,7 +31,8 @@ namespace RallaRix.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("MANAGEDWIFI_FILE", null);
-                Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Rallarix Limited\PC Speed Up", true).DeleteValue("SpeedTest", false);
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Rallarix Limited\PC Speed Up", true))
+                    key.DeleteValue("SpeedTest", false);
                 File.Delete(file);
             }
         }
