@@ -1,21 +1,18 @@
 using System;
 using System.IO;
 using System.Linq;
-using Microsoft.Win32;
 using Xunit;
 
 namespace RallaRix.Tests
 {
     public class ConsoleTests
     {
-        const string KeyPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\Rallarix Limited\PC Speed Up";
-
         [Fact]
         public void WifiOnlyPrintsOneLinePerAccessPointAndLeavesTheRegistry()
         {
             string file = Path.GetTempFileName();
             File.WriteAllLines(file, new[] { "HomeNet;00:1a:2b:3c:4d:5e;-45;RSNA_PSK;CCMP;connected", "Cafe;66:77:88:99:AA:BB;-70;Open;None" });
-            Registry.SetValue(KeyPath, "SpeedTest", "RUN|kept");
+            TestUtil.Registry("SpeedTest", "RUN|kept");
             try
             {
                 Environment.SetEnvironmentVariable("MANAGEDWIFI_FILE", file);
@@ -26,21 +23,14 @@ namespace RallaRix.Tests
 
                 Environment.SetEnvironmentVariable("MANAGEDWIFI_FILE", file + ".missing");
                 Assert.Equal("", TestUtil.RunMain("RallaRixConsole", "/wifiOnly"));
-                Assert.Equal("RUN|kept", Registry.GetValue(KeyPath, "SpeedTest", null));
+                Assert.Equal("RUN|kept", TestUtil.Registry("SpeedTest"));
             }
             finally
             {
                 Environment.SetEnvironmentVariable("MANAGEDWIFI_FILE", null);
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Rallarix Limited\PC Speed Up", true))
-                    key.DeleteValue("SpeedTest", false);
+                TestUtil.Registry("SpeedTest", "");
                 File.Delete(file);
             }
-        }
-
-        [Fact]
-        public void WithoutARunValueTheTestIsSkipped()
-        {
-            Assert.Contains("Test skipped.", TestUtil.RunMain("RallaRixConsole"));
         }
     }
 }

@@ -6,7 +6,7 @@ namespace RallaRix.Tests
 {
     public class SpeedTestTests
     {
-        static string RunConsole()
+        internal static string RunConsole()
         {
             using (Process console = TestUtil.StartMono(TestUtil.Built("001_RallaRixConsole", "RallaRixConsole.exe")))
             {

@@ -442,7 +442,8 @@ namespace RallaRix
 					sw.Start();
 					// The callback runs only once the connect attempt completes, success or
 					// refusal alike. A refused connect therefore also counts as a measured time.
-					// If the wait runs out first, TimedOut stays true.
+					// If the wait runs out first, TimedOut stays true. The wait can end before the
+					// callback has run, so a completed wait clears TimedOut too.
 					IAsyncResult ar = s.BeginConnect(ipAddress, port,
 						delegate(IAsyncResult o)
 						{
@@ -450,7 +451,8 @@ namespace RallaRix
 							TimedOut = false;
 						}, null);
 
-					ar.AsyncWaitHandle.WaitOne(timeout, true);
+					if (ar.AsyncWaitHandle.WaitOne(timeout, true))
+						TimedOut = false;
 					sw.Stop();
 					// Closing the socket ends a connect still pending after the timeout, so the
 					// callback does not hold the socket.
