@@ -120,6 +120,7 @@ namespace RallaRix.Tests
                     Assert.Matches(@"^\|ip=127\.0\.0\.1\|hostname=localhost\|result=\d+,\d+\|packetStats=2,2,0,0\|rttStats=", RunningService.Command("PING|host=localhost|count=2|sleep=0"));
                     Assert.Matches(@"^\|code=200\|length=33\|total=\d+\|urls=http://127\.0\.0\.1:8094/§http://127\.0\.0\.1:8094/logo\.png\|dns=127\.0\.0\.1\|HARs=\{""log"".*logo\.png",
                         RunningService.Command("PAGELOAD|url=http://127.0.0.1:8094/|getURLs=True|resolveDNS=True|getHAR=True"));
+                    Assert.Matches(@"^(\|code=200\|time=\d+\|headers=Server:[^|]*){2}$", RunningService.Command("HTTPGET|url=http://127.0.0.1:8094/|count=2"));
                     Assert.Equal("SSID=HomeNet|BSSID=00:1A:2B:3C:4D:5E|RSSI=-45|IsConnected=True|Authentication=[RSNA_PSK][CCMP]", RunningService.Command("WIFI"));
                     Assert.Equal("|ERROR:unknown command NOPE", RunningService.Command("NOPE|host=localhost"));
                 }
