@@ -111,15 +111,16 @@ namespace RallaRixService
 
         private void OnIq(object sender, IQ iq)
         {
-            if ((iq.Type != IqType.get && iq.Type != IqType.set) || iq.Query == null || string.IsNullOrEmpty(iq.Query.Value))
+            Element payload = iq.Query;
+            if ((iq.Type != IqType.get && iq.Type != IqType.set) || payload == null || string.IsNullOrEmpty(payload.Value))
                 return;
             var command = new ProbeCommand
             {
                 From = iq.From,
-                Command = iq.Query.Value,
+                Command = payload.Value,
                 IqResult = new IQ(IqType.result, iq.To, iq.From) { Id = iq.Id },
             };
-            command.IqResult.Query = new Element(iq.Query.TagName, null, iq.Query.Namespace);
+            command.IqResult.Query = new Element(payload.TagName, null, payload.Namespace);
             LogHelper.LogMessage("COMMAND from " + command.From + ": " + command.Command);
             lock (Commands)
             {

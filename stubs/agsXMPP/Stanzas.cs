@@ -13,10 +13,6 @@ namespace agsXMPP
             this.jid = jid;
         }
 
-        public string User { get { return jid.Contains("@") ? jid.Substring(0, jid.IndexOf('@')) : null; } }
-        public string Server { get { return Bare.Substring(Bare.IndexOf('@') + 1); } }
-        public string Bare { get { return jid.Split('/')[0]; } }
-
         public override string ToString()
         {
             return jid;

@@ -37,7 +37,6 @@ namespace agsXMPP
         readonly object sendLock = new object();
 
         public string Server { get; set; }
-        public string ConnectServer { get; set; }
         public int Port { get; set; } = 5222;
         public string Username { get; set; }
         public string Password { get; set; }
@@ -152,7 +151,7 @@ namespace agsXMPP
             try
             {
                 tcpClient = new TcpClient();
-                tcpClient.Connect(ConnectServer ?? Server, Port);
+                tcpClient.Connect(Server, Port);
                 stream = tcpClient.GetStream();
 
                 XmppConnectionState = XmppConnectionState.Authenticating;
@@ -173,7 +172,7 @@ namespace agsXMPP
                 Write(new XElement("iq", new XAttribute("type", "set"), new XAttribute("id", "bind_1"),
                     new XElement(Bind + "bind", new XElement(Bind + "resource", Resource))).ToString(SaveOptions.DisableFormatting));
                 XElement bound = NextStanza(reader);
-                MyJID = new Jid((string)bound.Element(bound.Name.Namespace + "bind")?.Element(Bind + "jid") ?? Username + "@" + Server + "/" + Resource);
+                MyJID = new Jid((string)bound.Element(Bind + "bind")?.Element(Bind + "jid") ?? Username + "@" + Server + "/" + Resource);
                 if (features != null && features.Element(Session + "session") != null)
                 {
                     Write(new XElement("iq", new XAttribute("type", "set"), new XAttribute("id", "sess_1"),
