@@ -164,11 +164,15 @@ namespace RallaRixService
             try
             {
                 StringBuilder sb = new StringBuilder();
-                for (int i = 0; i < Data.Count; i++)
+                // Read under the lock, like the changes in AddData and RecalculateData.
+                lock (oSync)
                 {
-                    // Each sample is written as "ping#yyyy-MM-dd HH:mm:ss|" in UTC with whole
-                    // seconds; LoadData parses this exact format.
-                    sb.Append(Data[i].Ping + "#" + Data[i].Timestamp.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "|");
+                    for (int i = 0; i < Data.Count; i++)
+                    {
+                        // Each sample is written as "ping#yyyy-MM-dd HH:mm:ss|" in UTC with whole
+                        // seconds; LoadData parses this exact format.
+                        sb.Append(Data[i].Ping + "#" + Data[i].Timestamp.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "|");
+                    }
                 }
                 Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Rallarix Limited\\PC Speed Up", "ProbeQuality", sb.ToString(), RegistryValueKind.String);
             }

@@ -97,6 +97,8 @@ namespace RallaRix.Tests
             var web = new HttpListener();
             web.Prefixes.Add("http://127.0.0.1:8094/");
             web.Start();
+            var tcp6 = new System.Net.Sockets.TcpListener(IPAddress.IPv6Loopback, 0);
+            tcp6.Start();
             new Thread(() =>
             {
                 while (web.IsListening)
@@ -118,6 +120,7 @@ namespace RallaRix.Tests
                 using (new RunningService(wifiFile))
                 {
                     Assert.Matches(@"^\|ip=127\.0\.0\.1\|hostname=localhost\|result=\d+,\d+\|packetStats=2,2,0,0\|rttStats=", RunningService.Command("PING|host=localhost|count=2|sleep=0"));
+                    Assert.Matches(@"^\|ip=::1\|result=\d+\|packetStats=1,1,0,0\|", RunningService.Command("TCPPING|host=::1|count=1|port=" + ((IPEndPoint)tcp6.LocalEndpoint).Port));
                     Assert.Matches(@"^\|code=200\|length=33\|total=\d+\|urls=http://127\.0\.0\.1:8094/§http://127\.0\.0\.1:8094/logo\.png\|dns=127\.0\.0\.1\|HARs=\{""log"".*logo\.png",
                         RunningService.Command("PAGELOAD|url=http://127.0.0.1:8094/|getURLs=True|resolveDNS=True|getHAR=True"));
                     Assert.Matches(@"^(\|code=200\|time=\d+\|headers=Server:[^|]*){2}$", RunningService.Command("HTTPGET|url=http://127.0.0.1:8094/|count=2"));
@@ -128,6 +131,7 @@ namespace RallaRix.Tests
             finally
             {
                 web.Stop();
+                tcp6.Stop();
                 File.Delete(wifiFile);
             }
         }

@@ -192,11 +192,16 @@ namespace RallaRix
                         Thread.Sleep(100);
                     }
                     // On timeout or cancel the process is killed. Waiting up to 1 s lets the exit
-                    // code and the remaining async output arrive before they are read.
+                    // code and the remaining async output arrive before they are read. After a
+                    // normal exit, WaitForExit() waits for the async readers to finish.
                     if (!process.HasExited)
                     {
                         process.Kill();
                         process.WaitForExit(1000);
+                    }
+                    else
+                    {
+                        process.WaitForExit();
                     }
                     if (!string.IsNullOrEmpty(subResult))
                     {
@@ -417,6 +422,10 @@ namespace RallaRix
                     {
                         process.Kill();
                         process.WaitForExit(1000);
+                    }
+                    else
+                    {
+                        process.WaitForExit();
                     }
                     if (!string.IsNullOrEmpty(subResult))
                     {

@@ -54,6 +54,7 @@ namespace RallaRix
                     // Count seconds.
                     Thread.Sleep(1000);
                 }
+                ping.Dispose();
 
                 // Only successful replies are averaged. If none succeeded, the entry keeps the -1
                 // the caller seeded.
@@ -119,8 +120,8 @@ namespace RallaRix
                                          servers[i].Domain + "|";
                         }
                         // If several servers share the preferred domain, the last one in the list
-                        // wins.
-                        if (servers[i].Domain == preferredServer)
+                        // wins. Without a preferred server, none is preferred.
+                        if (!string.IsNullOrEmpty(preferredServer) && servers[i].Domain == preferredServer)
                         {
                             LogHelper.LogMessage("Preferred server was found.");
                             preferredServerFound = true;
@@ -175,6 +176,7 @@ namespace RallaRix
                             }
                         }
                     }
+                    client.Close();
 
                     // Every thread must finish before the dictionary is read.
                     for (var i = 0; i < threads.Count; i++)
@@ -322,6 +324,7 @@ namespace RallaRix
                 // A failure here leaves through the outer catch and returns false. The usage
                 // report below is only attempted after a successful save.
                 client.SaveTakenTest(test);
+                client.Close();
 
                 // Errors in the usage report are logged here and never change the result of the
                 // method.
@@ -332,6 +335,8 @@ namespace RallaRix
                     RegistryKey keyProduct = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Rallarix Limited\PC Speed Up");
                     // Left empty when the key or the value is missing.
                     string uniqueID = keyProduct == null ? "" : (string)keyProduct.GetValue("UniqueID", "");
+                    if (keyProduct != null)
+                        keyProduct.Close();
                 string contents = "\"uniqueID\":\"" + uniqueID + "\",\"productID\":1";
                 contents += ",\"Server\":" + server.Id;
                 contents += ",\"Ping\":" + test.Ping.time;

@@ -424,9 +424,8 @@ namespace RallaRix
 		{
 			try
 			{
-				// Always an IPv4 socket, so an IPv6 address given here makes the connect throw,
-				// and the caller gets the ERROR: text.
-				using (Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+				// The socket takes the address's family, so IPv4 and IPv6 addresses both connect.
+				using (Socket s = new Socket(ipAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp))
 				{
 					s.Blocking = true;
 
@@ -442,17 +441,15 @@ namespace RallaRix
 					sw.Start();
 					// The callback runs only once the connect attempt completes, success or
 					// refusal alike. A refused connect therefore also counts as a measured time.
-					// If the wait runs out first, TimedOut stays true. The wait can end before the
-					// callback has run, so a completed wait clears TimedOut too.
+					// TimedOut is true when the wait runs out first. It comes from the wait alone,
+					// since closing the socket after a timeout runs the callback too.
 					IAsyncResult ar = s.BeginConnect(ipAddress, port,
 						delegate(IAsyncResult o)
 						{
 							sw.Stop();
-							TimedOut = false;
 						}, null);
 
-					if (ar.AsyncWaitHandle.WaitOne(timeout, true))
-						TimedOut = false;
+					TimedOut = !ar.AsyncWaitHandle.WaitOne(timeout, true);
 					sw.Stop();
 					// Closing the socket ends a connect still pending after the timeout, so the
 					// callback does not hold the socket.
@@ -1015,6 +1012,8 @@ namespace RallaRix
                         }
                     }
                 }
+                // The server's answer is taken and closed, so that the connection is released.
+                http.GetResponse().Close();
             }
             catch (System.IO.IOException e)
             {

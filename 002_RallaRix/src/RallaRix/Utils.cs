@@ -19,14 +19,17 @@ namespace RallaRix
             {
                 //results are separated as desktop monitors;
                 string query = string.Format("SELECT * FROM Win32_DesktopMonitor");
-                ManagementObjectCollection results = new ManagementObjectSearcher(query).Get();
-                foreach (ManagementObject mo in results)
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    string sWidth = Convert.ToString(mo["ScreenWidth"]);
-                    string sHeight = Convert.ToString(mo["ScreenHeight"]);
-                    if (!String.IsNullOrEmpty(sWidth) && !String.IsNullOrEmpty(sHeight))
+                    foreach (ManagementObject mo in results)
                     {
-                        result += sWidth + "x" + sHeight + ",";
+                        string sWidth = Convert.ToString(mo["ScreenWidth"]);
+                        string sHeight = Convert.ToString(mo["ScreenHeight"]);
+                        if (!String.IsNullOrEmpty(sWidth) && !String.IsNullOrEmpty(sHeight))
+                        {
+                            result += sWidth + "x" + sHeight + ",";
+                        }
                     }
                 }
                 result = result.TrimEnd(new char[] { ',' });

@@ -127,6 +127,15 @@ namespace RallaRix
         public static extern bool DeleteUrlCacheEntry(
          nint lpszUrlName);
 
+        [DllImport(
+             "wininet",
+             SetLastError = true,
+             CharSet = CharSet.Auto,
+             EntryPoint = "FindCloseUrlCache",
+             CallingConvention = CallingConvention.StdCall)]
+        public static extern bool FindCloseUrlCache(
+         nint hEnumHandle);
+
         public void ClearCache()
         {
             long cacheGroupId = 0;
@@ -148,6 +157,7 @@ namespace RallaRix
                 } while (FindNextUrlCacheGroup(cacheGroupFind
                                  , ref cacheGroupId
                                  , IntPtr.Zero));
+                FindCloseUrlCache(cacheGroupFind);
             }
 
             int cacheEntryInfoBufferSize = 0;
@@ -193,10 +203,9 @@ namespace RallaRix
                                                           , ref cacheEntryInfoBufferSize);
                         }
                     } while (next);
+                    FindCloseUrlCache(cacheGroupFind);
                 }
 
-                // Only the entry buffer is freed here; the find handles are not closed in this
-                // method.
                 Marshal.FreeHGlobal(cacheEntryInfoBuffer);
             }
         }
@@ -210,12 +219,13 @@ namespace RallaRix
         public static string GetIEVersion()
         {
             try {
-                RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Internet Explorer");
-                object ob = reg_key.GetValue("Version");
-                if (ob != null)
-                    return ob.ToString();
-                else
-                    return "null";
+                using (RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Internet Explorer")) {
+                    object ob = reg_key.GetValue("Version");
+                    if (ob != null)
+                        return ob.ToString();
+                    else
+                        return "null";
+                }
             } catch (Exception ex) { LogHelper.LogError(ex, true); }
             return "";
         }
@@ -227,28 +237,28 @@ namespace RallaRix
         public static bool CreateIEFeatureControl() {
             try {
                 if (GetIEVersion().StartsWith("9.11.")) {
-                    RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_BROWSER_EMULATION", true);
                     // Writing under HKLM requires the process to have administrative rights;
                     // otherwise an exception is caught and false is returned.
-                    reg_key.SetValue("RallaRixService.exe", 11000, RegistryValueKind.DWord);
+                    using (RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_BROWSER_EMULATION", true))
+                        reg_key.SetValue("RallaRixService.exe", 11000, RegistryValueKind.DWord);
                     return true;
                 }
 
                 if (GetIEVersion().StartsWith("9.10.")){
-                    RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_BROWSER_EMULATION", true);
-                    reg_key.SetValue("RallaRixService.exe", 10000, RegistryValueKind.DWord);
+                    using (RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_BROWSER_EMULATION", true))
+                        reg_key.SetValue("RallaRixService.exe", 10000, RegistryValueKind.DWord);
                     return true;
                 }
 
                 if (GetIEVersion().StartsWith("9.0.")) {
-                    RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_BROWSER_EMULATION", true);
-                    reg_key.SetValue("RallaRixService.exe", 9000, RegistryValueKind.DWord);
+                    using (RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_BROWSER_EMULATION", true))
+                        reg_key.SetValue("RallaRixService.exe", 9000, RegistryValueKind.DWord);
                     return true;
                 }
                 
                 if (GetIEVersion().StartsWith("8.")) {
-                    RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_BROWSER_EMULATION", true);
-                    reg_key.SetValue("RallaRixService.exe", 8000, RegistryValueKind.DWord);
+                    using (RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_BROWSER_EMULATION", true))
+                        reg_key.SetValue("RallaRixService.exe", 8000, RegistryValueKind.DWord);
                     return true;
                 }
             } catch (Exception ex) { LogHelper.LogError(ex, false); }
@@ -260,8 +270,8 @@ namespace RallaRix
         /// </summary>
         public static bool DeleteIEFeatureControl() {
             try {
-                RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_BROWSER_EMULATION", true);
-                reg_key.DeleteValue("RallaRixService.exe");
+                using (RegistryKey reg_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_BROWSER_EMULATION", true))
+                    reg_key.DeleteValue("RallaRixService.exe");
                 return true;
             } catch (Exception ex) { LogHelper.LogError(ex, false); }
             return false;
@@ -295,8 +305,10 @@ namespace RallaRix
                 Browser.Navigate(url, null, null, (cache ? "" : "Pragma: no-cache\r\nCache-Control: no-cache\r\n"));
 
                 // Application.Run keeps the thread pumping messages so DocumentCompleted can fire;
-                // it blocks until the loop on this thread exits.
+                // it blocks until the caller ends the loop on this thread, and the browser is then
+                // disposed.
                 Application.Run();
+                Browser.Dispose();
             });
 
             th.SetApartmentState(ApartmentState.STA);
@@ -328,6 +340,7 @@ namespace RallaRix
                 Browser.Navigate(url, null, null, (cache ? "" : "Pragma: no-cache\r\nCache-Control: no-cache\r\n"));
 
                 Application.Run();
+                Browser.Dispose();
             });
 
             th.SetApartmentState(ApartmentState.STA);
@@ -418,8 +431,10 @@ namespace RallaRix
                     Thread.Sleep(20);
                 }
 
-                // ExitThread acts on the calling thread's message loop, not on the browser thread
-                // started above.
+                // ExitThread acts on the message loop of the thread it runs on, so it is sent to
+                // the browser thread started above, and called here for this thread's own.
+                if (Browser != null)
+                    Browser.BeginInvoke(new GetResultHandler(Application.ExitThread));
                 Application.ExitThread();
 
                 result += "|os=" + Environment.OSVersion.Version.ToString() + (!String.IsNullOrEmpty(Environment.OSVersion.ServicePack) ? "-" + Environment.OSVersion.ServicePack.Replace("Service Pack ", "SP") : "") + "|ie=" + IEVersion;
@@ -469,6 +484,8 @@ namespace RallaRix
                     Thread.Sleep(20);
                 }
 
+                if (Browser != null)
+                    Browser.BeginInvoke(new GetResultHandler(Application.ExitThread));
                 Application.ExitThread();
 
                 result += "|os=" + Environment.OSVersion.Version.ToString() + (!String.IsNullOrEmpty(Environment.OSVersion.ServicePack) ? "-" + Environment.OSVersion.ServicePack.Replace("Service Pack ", "SP") : "") + "|ie=" + IEVersion;
@@ -526,6 +543,8 @@ namespace RallaRix
                     }
                 }
 
+                if (Browser != null)
+                    Browser.BeginInvoke(new GetResultHandler(Application.ExitThread));
                 Application.ExitThread();
 
                 if (!cancelCommand) {
@@ -541,8 +560,10 @@ namespace RallaRix
                 LogHelper.LogError(ex, true);
                 // A WebException that carries a response still reports its code and length, with
                 // total set to -1.
-                if (ex.GetType() == typeof(WebException) && ((WebException)ex).Response != null)
+                if (ex.GetType() == typeof(WebException) && ((WebException)ex).Response != null) {
                     result += "|code=" + (int)((HttpWebResponse)((WebException)ex).Response).StatusCode + "|length=" + ((WebException)ex).Response.ContentLength + "|os=" + Environment.OSVersion.Version.ToString() + (!String.IsNullOrEmpty(Environment.OSVersion.ServicePack) ? "-" + Environment.OSVersion.ServicePack.Replace("Service Pack ", "SP") : "") + "|ie=" + IEVersion + "|total=-1";
+                    ((WebException)ex).Response.Close();
+                }
                 else
                     result += "|ERROR:" + ex.Message;
             }
@@ -587,6 +608,8 @@ namespace RallaRix
                     }
                 }
 
+                if (Browser != null)
+                    Browser.BeginInvoke(new GetResultHandler(Application.ExitThread));
                 Application.ExitThread();
 
                 result += "|os=" + Environment.OSVersion.Version.ToString() + (!String.IsNullOrEmpty(Environment.OSVersion.ServicePack) ? "-" + Environment.OSVersion.ServicePack.Replace("Service Pack ", "SP") : "") + "|ie=" + IEVersion;
