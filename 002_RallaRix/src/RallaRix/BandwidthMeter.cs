@@ -157,15 +157,15 @@ namespace RallaRix
                 // count 12.
                 speedData.Reverse();
                 int start = speedData.Count / 10;
-                int step = speedData.Count * 6 / 10; //remove freq peak
+                int rangeCount = speedData.Count * 6 / 10; //remove freq peak
                 if (dataType == BandwidthDataType.Upload)
                 {
                     start = 0;
                     // Upload keeps the top half of the values, from highest downward. Its
                     // RecalculatedSpeed, however, is the average of all values.
-                    step = speedData.Count / 2;
+                    rangeCount = speedData.Count / 2;
                 }
-                var recalculateSpeedData = speedData.GetRange(start, step);
+                var recalculateSpeedData = speedData.GetRange(start, rangeCount);
                 LogHelper.LogMessage("Bandwidth " + dataType + ": TOTAL2 Min speed = " + recalculateSpeedData.Min().ToString("f3"));
                 LogHelper.LogMessage("Bandwidth " + dataType + ": TOTAL2 Average speed = " + recalculateSpeedData.Average().ToString("f3"));
                 LogHelper.LogMessage("Bandwidth " + dataType + ": TOTAL2 Max speed = " + recalculateSpeedData.Max().ToString("f3"));

@@ -491,7 +491,6 @@ namespace RallaRix
 				int pingsCount = 0;
 				result += "|result=";
 
-				Ping pingSender = new Ping();
 				for (int i = 0; i < count; i++)
 				{
 					tries++;
@@ -1043,7 +1042,7 @@ namespace RallaRix
         /// </summary>
         public bool GetCurrentSpeed(List<CurrentSpeedData> list, Dictionary<int, SpeedtestData> data)
         {
-            Dictionary<int, SpeedtestData> dataCopy = new Dictionary<int, SpeedtestData>();
+            Dictionary<int, SpeedtestData> dataCopy;
             lock (oLock)
             {
                 // The snapshot is taken under the same lock the worker threads use for writing, so
@@ -1168,8 +1167,8 @@ namespace RallaRix
                     // with a sleep of 1000 / samplesPerSecond ms. Example: 10 s at 10 per second
                     // is 100 samples 100 ms apart. samplesPerSecond must be at least 1 or the
                     // division throws, and above 1000 the sleep becomes 0.
-                    int testTimeSeconds = testTime * samplesPerSecond;
-                    for (int i = 0; i < testTimeSeconds; i++)
+                    int sampleCount = testTime * samplesPerSecond;
+                    for (int i = 0; i < sampleCount; i++)
                     {
                         DownloadBandwidth.SaveStatistics(BandwidthDataType.Download);
 
@@ -1177,7 +1176,7 @@ namespace RallaRix
                         {
                             // Progress is the number of recorded samples against the planned
                             // count, so it lags when early samples return false.
-                            SpeedCheck.SetRegistryValue(regKey, "ST_Progress", ((currentSpeedsDownload.Count * 100) / testTimeSeconds).ToString(), false);
+                            SpeedCheck.SetRegistryValue(regKey, "ST_Progress", ((currentSpeedsDownload.Count * 100) / sampleCount).ToString(), false);
                             SpeedCheck.SetRegistryValue(regKey, "ST_Download", currentSpeedsDownload.Last().Speed.ToString("f3", CultureInfo.InvariantCulture), true);
                         }
 
@@ -1225,22 +1224,21 @@ namespace RallaRix
                     LogHelper.LogMessage("Recalculating Download Speed...");
                     speeds.Reverse();
 
-                    int indexMin = speeds.Count / 10;
-                    int indexMax = speeds.Count * 6 / 10;
+                    int rangeStart = speeds.Count / 10;
+                    int rangeCount = speeds.Count * 6 / 10;
 
-                    // GetRange takes a start index and a count, so this keeps speeds.Count*6/10
-                    // samples beginning at the 10% mark of the descending list. Example: 50
-                    // samples gives indexMin 5 and count 30, i.e. the 6th to 35th fastest. With
-                    // fewer than 2 samples the range is empty and the first-pass figures stay in
-                    // place.
-                    List<double> speeds2 = speeds.GetRange(indexMin, indexMax);
-                    if (speeds2 != null && speeds2.Count > 0)
+                    // This keeps speeds.Count*6/10 samples beginning at the 10% mark of the
+                    // descending list. Example: 50 samples gives rangeStart 5 and rangeCount 30,
+                    // i.e. the 6th to 35th fastest. With fewer than 2 samples the range is empty
+                    // and the first-pass figures stay in place.
+                    List<double> recalculatedSpeeds = speeds.GetRange(rangeStart, rangeCount);
+                    if (recalculatedSpeeds != null && recalculatedSpeeds.Count > 0)
                     {
-                        DownloadResult.Min = speeds2.Min();
-                        DownloadResult.Max = speeds2.Max();
-                        DownloadResult.Average = speeds2.Average();
-                        speeds2.Sort();
-                        DownloadResult.Median = speeds2[speeds2.Count / 2];
+                        DownloadResult.Min = recalculatedSpeeds.Min();
+                        DownloadResult.Max = recalculatedSpeeds.Max();
+                        DownloadResult.Average = recalculatedSpeeds.Average();
+                        recalculatedSpeeds.Sort();
+                        DownloadResult.Median = recalculatedSpeeds[recalculatedSpeeds.Count / 2];
 
                         LogHelper.LogMessage("TOTAL2 Min speed = " + DownloadResult.Min.ToString("f3"));
                         LogHelper.LogMessage("TOTAL2 Average speed = " + DownloadResult.Average.ToString("f3"));
@@ -1299,14 +1297,14 @@ namespace RallaRix
 
                     List<CurrentSpeedData> currentSpeedsUpload = new List<CurrentSpeedData>();
 
-                    testTimeSeconds = testTime * samplesPerSecond;
-                    for (int i = 0; i < testTimeSeconds; i++)
+                    sampleCount = testTime * samplesPerSecond;
+                    for (int i = 0; i < sampleCount; i++)
                     {
                         UploadBandwidth.SaveStatistics(BandwidthDataType.Upload);
 
                         if (GetCurrentSpeed(currentSpeedsUpload, UploadData))
                         {
-                            SpeedCheck.SetRegistryValue(regKey, "ST_Progress", ((currentSpeedsUpload.Count * 100) / testTimeSeconds).ToString(), false);
+                            SpeedCheck.SetRegistryValue(regKey, "ST_Progress", ((currentSpeedsUpload.Count * 100) / sampleCount).ToString(), false);
                             SpeedCheck.SetRegistryValue(regKey, "ST_Upload", currentSpeedsUpload.Last().Speed.ToString("f3", CultureInfo.InvariantCulture), true);
                         }
 
@@ -1346,20 +1344,20 @@ namespace RallaRix
                     LogHelper.LogMessage("Recalculating Upload Speed...");
                     speeds.Reverse();
 
-                    indexMin = (int)0;
-                    indexMax = (int)(speeds.Count / 2);
+                    rangeStart = 0;
+                    rangeCount = speeds.Count / 2;
 
                     // Keeps the fastest half of the upload samples after the descending sort.
                     // Example: 50 samples keeps indices 0 to 24. A single sample gives a count of
                     // 0, so the guard below leaves the first-pass figures in place.
-                    speeds2 = speeds.GetRange(indexMin, indexMax);
-                    if (speeds2 != null && speeds2.Count > 0)
+                    recalculatedSpeeds = speeds.GetRange(rangeStart, rangeCount);
+                    if (recalculatedSpeeds != null && recalculatedSpeeds.Count > 0)
                     {
-                        UploadResult.Min = speeds2.Min();
-                        UploadResult.Max = speeds2.Max();
-                        UploadResult.Average = speeds2.Average();
-                        speeds2.Sort();
-                        UploadResult.Median = speeds2[speeds2.Count / 2];
+                        UploadResult.Min = recalculatedSpeeds.Min();
+                        UploadResult.Max = recalculatedSpeeds.Max();
+                        UploadResult.Average = recalculatedSpeeds.Average();
+                        recalculatedSpeeds.Sort();
+                        UploadResult.Median = recalculatedSpeeds[recalculatedSpeeds.Count / 2];
 
                         LogHelper.LogMessage("TOTAL2 Min speed = " + UploadResult.Min.ToString("f3"));
                         LogHelper.LogMessage("TOTAL2 Average speed = " + UploadResult.Average.ToString("f3"));
