@@ -53,13 +53,13 @@ namespace RallaRixService
                 DateTime timestamp = DateTime.UtcNow;
 
                 long allMonth = 0;
-                long allMonthUp = 0;
+                long allMonthDown = 0;
                 List<long> allMonthList = new List<long>();
                 long allWeek = 0;
-                long allWeekUp = 0;
+                long allWeekDown = 0;
                 List<long> allWeekList = new List<long>();
                 long allDay = 0;
-                long allDayUp = 0;
+                long allDayDown = 0;
                 List<long> allDayList = new List<long>();
 
                 lock (oSync)
@@ -74,11 +74,11 @@ namespace RallaRixService
                         if (Data[i].Timestamp.AddMonths(1) >= timestamp)
                         {
                             allMonth++;
-                            // A ping of -1 is counted in allXUp but kept out of the average and
+                            // A ping of -1 is counted in allXDown but kept out of the average and
                             // deviation lists.
                             if (Data[i].Ping == -1)
                             {
-                                allMonthUp++;
+                                allMonthDown++;
                             }
                             else
                             {
@@ -90,7 +90,7 @@ namespace RallaRixService
                             allWeek++;
                             if (Data[i].Ping == -1)
                             {
-                                allWeekUp++;
+                                allWeekDown++;
                             }
                             else
                             {
@@ -102,7 +102,7 @@ namespace RallaRixService
                             allDay++;
                             if (Data[i].Ping == -1)
                             {
-                                allDayUp++;
+                                allDayDown++;
                             }
                             else
                             {
@@ -114,8 +114,8 @@ namespace RallaRixService
                 // Calculate byDay
                 double avgDay = 0;
                 double stdDevDay = 0;
-                double uptimeDay = 0;
-                // A window holding only -1 samples reports 0 for all three values, uptime
+                double downtimeDay = 0;
+                // A window holding only -1 samples reports 0 for all three values, downtime
                 // included, because the list is empty even though allDay is not.
                 if (allDayList.Count > 0)
                 {
@@ -123,35 +123,35 @@ namespace RallaRixService
                     stdDevDay = RallaRix.MathHelper.StandardDeviation(allDayList);
                     // This is the share of -1 samples among all samples in the window, e.g. 3 of
                     // 60 gives 5.
-                    uptimeDay = (double)allDayUp * 100 / allDay;
+                    downtimeDay = (double)allDayDown * 100 / allDay;
                 }
                 // Calculate byWeek
                 double avgWeek = 0;
                 double stdDevWeek = 0;
-                double uptimeWeek = 0;
+                double downtimeWeek = 0;
                 if (allWeekList.Count > 0)
                 {
                     avgWeek = allWeekList.Average();
                     stdDevWeek = RallaRix.MathHelper.StandardDeviation(allWeekList);
-                    uptimeWeek = (double)allWeekUp * 100 / allWeek;
+                    downtimeWeek = (double)allWeekDown * 100 / allWeek;
                 }
                 // Calculate byMonth
                 double avgMonth = 0;
                 double stdDevMonth = 0;
-                double uptimeMonth = 0;
+                double downtimeMonth = 0;
                 if (allMonthList.Count > 0)
                 {
                     avgMonth = allMonthList.Average();
                     stdDevMonth = RallaRix.MathHelper.StandardDeviation(allMonthList);
-                    uptimeMonth = (double)allMonthUp * 100 / allMonth;
+                    downtimeMonth = (double)allMonthDown * 100 / allMonth;
                 }
 
-                // Example: day avg 23.456, deviation 4.1, uptime 5 gives "&pqt=23.46|4.1|5";
-                // averages and deviations keep up to two decimals, uptime is rounded to a whole
+                // Example: day avg 23.456, deviation 4.1, downtime 5 gives "&pqt=23.46|4.1|5";
+                // averages and deviations keep up to two decimals, downtime is rounded to a whole
                 // number.
                 this.ResultString = String.Format(CultureInfo.InvariantCulture,
                     "&pqt={0:0.##}|{1:0.##}|{2:0}&pqw={3:0.##}|{4:0.##}|{5:0}&pqm={6:0.##}|{7:0.##}|{8:0}",
-                    avgDay, stdDevDay, uptimeDay, avgWeek, stdDevWeek, uptimeWeek, avgMonth, stdDevMonth, uptimeMonth);
+                    avgDay, stdDevDay, downtimeDay, avgWeek, stdDevWeek, downtimeWeek, avgMonth, stdDevMonth, downtimeMonth);
             }
             catch (Exception exc)
             {
