@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
 namespace RallaRix
@@ -21,28 +22,28 @@ namespace RallaRix
         private static extern uint GetExtendedTcpTable(IntPtr pTcpTable, ref int dwOutBufLen, bool sort, int ipVersion, int tblClass, int reserved);
 
         /// <summary>
-        /// The connections owned by process pid, for address family 2 (IPv4) or 23 (IPv6).
+        /// The connections owned by process pid, for IPv4 or IPv6.
         /// </summary>
-        public static List<TcpRow> GetExtendedTcpTable(int pid, int addressFamily)
+        public static List<TcpRow> GetExtendedTcpTable(int pid, AddressFamily addressFamily)
         {
             var rows = new List<TcpRow>();
             int size = 0;
-            GetExtendedTcpTable(IntPtr.Zero, ref size, false, addressFamily, TCP_TABLE_OWNER_PID_ALL, 0);
+            GetExtendedTcpTable(IntPtr.Zero, ref size, false, (int)addressFamily, TCP_TABLE_OWNER_PID_ALL, 0);
             IntPtr table = Marshal.AllocHGlobal(size);
             try
             {
-                if (GetExtendedTcpTable(table, ref size, false, addressFamily, TCP_TABLE_OWNER_PID_ALL, 0) != 0)
+                if (GetExtendedTcpTable(table, ref size, false, (int)addressFamily, TCP_TABLE_OWNER_PID_ALL, 0) != 0)
                     return rows;
                 int count = Marshal.ReadInt32(table);
                 // IPv4 row: state, local addr, local port, remote addr, remote port, pid (6 DWORDs).
                 // IPv6 row: local addr[16], scope, port, remote addr[16], scope, port, state, pid.
-                int rowSize = addressFamily == 23 ? 56 : 24;
+                int rowSize = addressFamily == AddressFamily.InterNetworkV6 ? 56 : 24;
                 for (int i = 0; i < count; i++)
                 {
                     IntPtr row = table + 4 + i * rowSize;
                     if (Marshal.ReadInt32(row, rowSize - 4) != pid)
                         continue;
-                    if (addressFamily == 23)
+                    if (addressFamily == AddressFamily.InterNetworkV6)
                         rows.Add(new TcpRow { RemoteEndPoint = new IPEndPoint(new IPAddress(ReadBytes(row, 24, 16), Marshal.ReadInt32(row, 40)), Port(row, 44)) });
                     else
                         rows.Add(new TcpRow { RemoteEndPoint = new IPEndPoint(new IPAddress(ReadBytes(row, 12, 4)), Port(row, 16)) });

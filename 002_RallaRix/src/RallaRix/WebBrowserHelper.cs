@@ -8,6 +8,7 @@ using System.Net.NetworkInformation;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 
 namespace RallaRix
 {
@@ -398,8 +399,8 @@ namespace RallaRix
                 HashSet<string> newConnections = new HashSet<string>();
 
                 // open connection
-                IPGlobalProperties ipGlobalProperties2 = IPGlobalProperties.GetIPGlobalProperties();
-                TcpConnectionInformation[] connectionsBefore = ipGlobalProperties2.GetActiveTcpConnections();
+                IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
+                TcpConnectionInformation[] connectionsBefore = ipGlobalProperties.GetActiveTcpConnections();
                 foreach (TcpConnectionInformation connection in connectionsBefore)
                     allConnectionBefore.Add(connection.LocalEndPoint.Address + ":" + connection.LocalEndPoint.Port + "<->" + connection.RemoteEndPoint.Address + ":" + connection.RemoteEndPoint.Port);
 
@@ -412,9 +413,9 @@ namespace RallaRix
 
                     // open connection 2
                     if (i++%5 == 0) {
-                        ipGlobalProperties2 = IPGlobalProperties.GetIPGlobalProperties();
+                        ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
 
-                        TcpConnectionInformation[] connectionsAfter = ipGlobalProperties2.GetActiveTcpConnections();
+                        TcpConnectionInformation[] connectionsAfter = ipGlobalProperties.GetActiveTcpConnections();
                         foreach (TcpConnectionInformation connection in connectionsAfter) {
                             string ret = connection.LocalEndPoint.Address + ":" + connection.LocalEndPoint.Port + "<->" + connection.RemoteEndPoint.Address + ":" + connection.RemoteEndPoint.Port;
                             if (allConnectionBefore.Contains(ret) == false && allConnectionAfter.Contains(ret) == false) {
@@ -468,10 +469,10 @@ namespace RallaRix
                     Application.DoEvents();
 
                     if (i++%5 == 0) {
-                        List<TcpRow> connections = ManagedIpHelper.GetExtendedTcpTable(pid, 2);
-                        // The 2 and 23 arguments are passed straight to GetExtendedTcpTable and
-                        // their results combined; duplicates collapse in the set.
-                        connections.AddRange(ManagedIpHelper.GetExtendedTcpTable(pid, 23));
+                        List<TcpRow> connections = ManagedIpHelper.GetExtendedTcpTable(pid, AddressFamily.InterNetwork);
+                        // The IPv4 and IPv6 tables are read and their results combined;
+                        // duplicates collapse in the set.
+                        connections.AddRange(ManagedIpHelper.GetExtendedTcpTable(pid, AddressFamily.InterNetworkV6));
                         foreach (TcpRow connection in connections) {
                             string remoteEP = connection.RemoteEndPoint.Address + ":" + connection.RemoteEndPoint.Port;
                             if (newConnections.Contains(remoteEP) == false)
