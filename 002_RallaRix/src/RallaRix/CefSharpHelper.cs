@@ -183,10 +183,10 @@ namespace RallaRix
                         if (bandwidthCallback != null && i % 10 == 0)
                         {
                             //every second
-                            long bn = bandwidthCallback();
-                            if (downloadBandwidth < bn)
+                            long bandwidth = bandwidthCallback();
+                            if (downloadBandwidth < bandwidth)
                             {
-                                downloadBandwidth = bn;
+                                downloadBandwidth = bandwidth;
                             }
                         }
                         Thread.Sleep(100);
@@ -410,10 +410,10 @@ namespace RallaRix
                         if (bandwidthCallback != null && i % 10 == 0)
                         {
                             //every second
-                            long bn = bandwidthCallback();
-                            if (downloadBandwidth < bn)
+                            long bandwidth = bandwidthCallback();
+                            if (downloadBandwidth < bandwidth)
                             {
-                                downloadBandwidth = bn;
+                                downloadBandwidth = bandwidth;
                             }
                         }
                         Thread.Sleep(100);

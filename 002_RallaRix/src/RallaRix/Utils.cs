@@ -18,7 +18,7 @@ namespace RallaRix
             try
             {
                 //results are separated as desktop monitors;
-                string query = string.Format("SELECT * FROM Win32_DesktopMonitor");
+                string query = "SELECT * FROM Win32_DesktopMonitor";
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                 using (ManagementObjectCollection results = searcher.Get())
                 {
