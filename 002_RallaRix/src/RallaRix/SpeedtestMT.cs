@@ -436,7 +436,6 @@ namespace RallaRix
 					s.SendTimeout = timeout;
 					s.ReceiveTimeout = timeout;
 
-					bool TimedOut = true;
 					Stopwatch sw = new Stopwatch();
 					sw.Start();
 					// The callback runs only once the connect attempt completes, success or
@@ -449,7 +448,7 @@ namespace RallaRix
 							sw.Stop();
 						}, null);
 
-					TimedOut = !ar.AsyncWaitHandle.WaitOne(timeout, true);
+					bool TimedOut = !ar.AsyncWaitHandle.WaitOne(timeout, true);
 					sw.Stop();
 					// Closing the socket ends a connect still pending after the timeout, so the
 					// callback does not hold the socket.
